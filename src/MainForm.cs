@@ -272,7 +272,7 @@ class MainForm : Form
             {
                 var root = Path.GetFullPath(Path.Combine(Program.Home, "web"));
                 path = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(local.TrimStart('/')).Replace('/', '\\')));
-                if (!path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) path = null;
+                if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) path = null;
             }
             if (path == null || !File.Exists(path))
             {
