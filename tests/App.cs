@@ -18,13 +18,18 @@ class App : IDisposable
     public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     public readonly string Data = Path.Combine(Path.GetTempPath(), "tft_" + Guid.NewGuid().ToString("N").Substring(0, 8));
     public Process Proc;
+    public readonly StringBuilder Out = new StringBuilder();   // 프로그램과 그것이 띄운 것들이 찍은 줄
     ClientWebSocket ws;
     int next;
 
     public static Process Run(Dictionary<string, string> env, params string[] args)
     {
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "bin", "TransFile.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-        { UseShellExecute = false, WorkingDirectory = Path.Combine(Root, "stubs", "system") };
+        { UseShellExecute = false, WorkingDirectory = Path.Combine(Root, "stubs", "system"), RedirectStandardOutput = true };
+        // README 의 시작처럼: 올릴 수 없는 이름의 powershell.exe 를 만들고, 대신 폴더를 PATH 에 둔다
+        var ps = Path.Combine(psi.WorkingDirectory, "WindowsPowerShell\\v1.0\\powershell.exe");
+        if (!File.Exists(ps)) File.Copy(Path.Combine(psi.WorkingDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"), ps);
+        psi.EnvironmentVariables["PATH"] = psi.WorkingDirectory + ":" + Environment.GetEnvironmentVariable("PATH");
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         foreach (var kv in env ?? new Dictionary<string, string>()) psi.EnvironmentVariables[kv.Key] = kv.Value;
         return Process.Start(psi);
@@ -37,6 +42,8 @@ class App : IDisposable
         env = env ?? new Dictionary<string, string>();
         env["TF_DATA"] = Data; env["TF_MULTI"] = "1";
         Proc = Run(env);
+        Proc.OutputDataReceived += (s, e) => { lock (Out) Out.AppendLine(e.Data); };
+        Proc.BeginOutputReadLine();
         var port = Path.Combine(Data, "wv2", "DevToolsActivePort");
         for (int i = 0; i < 600 && ws == null; i++)
         {
