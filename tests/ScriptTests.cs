@@ -13,7 +13,7 @@ using Xunit;
 // 호스트가 띄우는 것들: media.ps1, ocr.ps1, 업데이트, 탐색기
 public class ScriptTests
 {
-    const string Final = "d.cmd=='media'&&/^(DONE|FAIL)/.test(d.line)";
+    const string Final = "d.id==m.id&&/^(DONE|FAIL)/.test(d.line)";
 
     // 1초짜리 440Hz 모노 WAV
     public static string MakeWav(string dir)
@@ -52,7 +52,7 @@ public class ScriptTests
             var mp3 = Path.Combine(app.Data, "tone.mp3");
             var end = app.Ask(new { cmd = "media", src = wav, @out = mp3, kind = "mp3" }, Final, 120);
             Assert.Equal("DONE", end["line"]);
-            var probe = app.Ask(new { cmd = "media", src = mp3, @out = "", probe = true }, "d.cmd=='media'&&d.line.startsWith('INFO')", 60);
+            var probe = app.Ask(new { cmd = "media", src = mp3, @out = "", probe = true }, "d.id==m.id&&d.line.startsWith('INFO')", 60);
             Assert.Matches("duration=1\\.\\d+ .*audio=True", (string)probe["line"]);
             Assert.StartsWith("FAIL", (string)app.Ask(new { cmd = "media", src = wav, @out = mp3, kind = "bogus" }, Final, 60)["line"]);
         }
