@@ -150,8 +150,8 @@ return F.call(this,u,o)}})()";
         string session, target, navTarget, current;
         SynchronizationContext ui;
         readonly List<string> filters = new List<string>();
-        readonly ConcurrentDictionary<string, MemoryStream> bodies = new ConcurrentDictionary<string, MemoryStream>();
-        readonly ConcurrentDictionary<string, bool> ended = new ConcurrentDictionary<string, bool>();
+        readonly ConcurrentDictionary<string, MemoryStream> bodies = new ConcurrentDictionary<string, MemoryStream>();   // 받는 중
+        readonly ConcurrentDictionary<string, MemoryStream> ended = new ConcurrentDictionary<string, MemoryStream>();    // 다 받은 것
         internal string[] Dropped = new string[0];
         internal Action<byte[]> Frame;
 
@@ -235,8 +235,9 @@ return F.call(this,u,o)}})()";
                     if (t == "body")
                     {
                         var k = (string)d["k"];
-                        if (d.TryGetValue("b", out v)) { var b = Convert.FromBase64String((string)v); bodies.GetOrAdd(k, _ => new MemoryStream()).Write(b, 0, b.Length); }
-                        else { bodies.GetOrAdd(k, _ => new MemoryStream()); ended[k] = true; }
+                        var ms = bodies.GetOrAdd(k, _ => new MemoryStream());
+                        if (d.TryGetValue("b", out v)) { var b = Convert.FromBase64String((string)v); ms.Write(b, 0, b.Length); }
+                        else { bodies.TryRemove(k, out ms); ms.Position = 0; ended[k] = ms; }
                     }
                     else if (t == "win") OnUi(delegate { Raise(NewWindowRequested, new CoreWebView2NewWindowRequestedEventArgs((string)d["url"])); });
                     else if (t == "msg")
@@ -262,10 +263,9 @@ return F.call(this,u,o)}})()";
             if (headers.Contains("X-WV2-Body"))
             {
                 var k = headers.GetHeader("X-WV2-Body");
-                for (int i = 0; i < 6000 && !ended.ContainsKey(k); i++) Thread.Sleep(20);
-                MemoryStream ms; bool e;
-                if (bodies.TryRemove(k, out ms)) { ms.Position = 0; body = ms; }
-                ended.TryRemove(k, out e);
+                MemoryStream ms = null;
+                for (int i = 0; i < 6000 && !ended.TryRemove(k, out ms); i++) Thread.Sleep(20);
+                body = ms;
             }
             else if (rq.TryGetValue("postDataEntries", out v))
             {
