@@ -60,11 +60,8 @@ class App : IDisposable
             catch { }
         }
         Assert.NotNull(ws);
-        for (int i = 0; i < 300 && Eval("typeof T=='object' && T.hello ? 1 : 0") != "1"; i++)
-        {
-            Eval("window.T||(window.T={msgs:[]},chrome.webview.addEventListener('message',e=>{T.msgs.push(e.data);if(e.data.cmd=='hello')T.hello=e.data}),0)");
-            Thread.Sleep(100);
-        }
+        // 화면은 'hello' 를 받으면 판 번호를 보인다
+        for (int i = 0; i < 300 && Eval("document.getElementById('ver').textContent") == "\"\""; i++) Thread.Sleep(100);
     }
 
     // 화면 안에서 식 하나를 돌려 그 값을 JSON 으로 받는다
