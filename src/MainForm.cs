@@ -233,6 +233,7 @@ class MainForm : Form
     {
         try
         {
+            if (!e.Request.Uri.StartsWith(Origin)) return;   // 기록용 걸러 보기("*")로 온 바깥 요청은 그대로 내려받게 둔다
             var uri = new Uri(e.Request.Uri);
             string local = uri.AbsolutePath, path = null;
             bool userFile = false, printPage = false;
@@ -414,10 +415,12 @@ class MainForm : Form
     async void PrintOne(string id, string htmlPath, double wIn, double hIn, bool landscape)
     {
         string outPath = null, err = null;
+        bool ours = false;   // 임시 폴더의 인쇄용 화면만 다 쓰고 지운다
         try
         {
             if (htmlPath == null || !Path.GetDirectoryName(Path.GetFullPath(htmlPath)).Equals(tmpDir, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("인쇄 파일 위치가 맞지 않습니다");
+            ours = true;
             await EnsurePrinter();
             var core = printer.CoreWebView2;
             bool loaded = false;
@@ -478,7 +481,7 @@ class MainForm : Form
             core.Navigate("about:blank");
         }
         catch (Exception ex) { err = ex.Message; }
-        try { if (htmlPath != null && Environment.GetEnvironmentVariable("TF_KEEP") != "1") File.Delete(htmlPath); } catch { }
+        try { if (ours && Environment.GetEnvironmentVariable("TF_KEEP") != "1") File.Delete(htmlPath); } catch { }
         Post(new { cmd = "reply", id = id, ok = err == null, path = outPath,
             url = outPath == null ? null : Origin + "_t/" + Uri.EscapeDataString(Path.GetFileName(outPath)),
             size = outPath != null && File.Exists(outPath) ? new FileInfo(outPath).Length : 0L, err = err });
@@ -542,8 +545,10 @@ class MainForm : Form
         };
         p.Exited += delegate
         {
+            p.WaitForExit();   // 끝났다는 알림이 남은 출력(DONE)보다 먼저 올 수 있다 — 출력을 다 받고 본다
             lock (media) media.Remove(id);
             if (!final) BeginInvoke(new Action(delegate { Post(new { cmd = "media", id = id, line = "FAIL 변환기가 멈췄습니다" }); }));
+            p.Dispose();
         };
         try { p.Start(); p.BeginOutputReadLine(); lock (media) media[id] = p; }
         catch (Exception ex) { Post(new { cmd = "media", id = id, line = "FAIL " + ex.Message }); }
@@ -561,10 +566,12 @@ class MainForm : Form
     {
         // 그림 형식을 바꿈 — .NET 의 그림 부호기를 쓴다
         string err = null;
+        bool ours = false;   // 임시 파일만 다 쓰고 지운다
         try
         {
             if (!Path.GetDirectoryName(Path.GetFullPath(src)).Equals(tmpDir, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("임시 파일이 아닙니다");
+            ours = true;
             System.Windows.Media.Imaging.BitmapEncoder enc;
             switch (format)
             {
@@ -597,7 +604,7 @@ class MainForm : Form
             }
         }
         catch (Exception ex) { err = ex.Message; }
-        try { File.Delete(src); } catch { }
+        try { if (ours) File.Delete(src); } catch { }
         Post(new { cmd = "reply", id = id, ok = err == null, path = outp,
             size = err == null && File.Exists(outp) ? new FileInfo(outp).Length : 0L, err = err });
     }

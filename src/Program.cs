@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 static class Program
 {
-    const string PipeName = "TransFile_pipe_v1";
+    static readonly string PipeName = "TransFile_pipe_v1_" + Environment.UserName;   // per user, like the mutex
     public static string Version = "1.15";
     public static string Home;
     public static string Launcher;   // path to run.ps1
@@ -135,6 +135,7 @@ static class Program
                         var ms = new MemoryStream();
                         s.CopyTo(ms);
                         var list = Encoding.UTF8.GetString(ms.ToArray()).Split('\n').Where(x => x.Trim().Length > 0).ToList();
+                        while (!form.IsHandleCreated) Thread.Sleep(50);   // BeginInvoke throws until the window exists
                         form.BeginInvoke(new Action(delegate () { form.AddFromOutside(list); }));
                     }
                 }

@@ -108,4 +108,16 @@ public class PageTests
             Assert.True(File.Exists(Path.Combine(app.Data, "pic (2).jpg")));
         }
     }
+
+    [Fact]
+    public void PrintPdfLeavesFileOutsideTempAlone()
+    {
+        using (var app = new App())
+        {
+            var mine = Path.Combine(app.Data, "mine.html");
+            File.WriteAllText(mine, "<p>x</p>");
+            Assert.Equal(false, app.Ask(new { cmd = "printPdf", path = mine, w = 0, h = 0, landscape = false })["ok"]);
+            Assert.True(File.Exists(mine));
+        }
+    }
 }
