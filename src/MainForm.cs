@@ -207,16 +207,15 @@ class MainForm : Form
             // "TF_NETLOG=파일": web/ 으로 풀리지 않고 인터넷에서 내려받힌 것이 있는지 기록한다.
             var netlog = Environment.GetEnvironmentVariable("TF_NETLOG");
             if (!string.IsNullOrEmpty(netlog))
-                foreach (var c in new[] { core })
+            {
+                core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+                core.WebResourceRequested += delegate (object sender, CoreWebView2WebResourceRequestedEventArgs e)
                 {
-                    c.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-                    c.WebResourceRequested += delegate (object sender, CoreWebView2WebResourceRequestedEventArgs e)
-                    {
-                        var u = e.Request.Uri;
-                        if (!u.StartsWith(Origin) && !u.StartsWith("blob:") && !u.StartsWith("data:") && !u.StartsWith("about:"))
-                            File.AppendAllText(netlog, u + "\r\n", Encoding.UTF8);
-                    };
-                }
+                    var u = e.Request.Uri;
+                    if (!u.StartsWith(Origin) && !u.StartsWith("blob:") && !u.StartsWith("data:") && !u.StartsWith("about:"))
+                        File.AppendAllText(netlog, u + "\r\n", Encoding.UTF8);
+                };
+            }
 
             core.Navigate(Origin + "index.html" + (selftestLog != null ? "?selftest=1" : ""));
         }
@@ -335,7 +334,6 @@ class MainForm : Form
         writes.Remove(token);
         var deferral = e.GetDeferral();
         var body = e.Request.Content;
-        var environment = env;
         Task.Run(delegate
         {
             string err = null;
@@ -358,7 +356,7 @@ class MainForm : Form
                 {
                     var reply = json.Serialize(new { ok = err == null, path = target, err = err,
                                                      size = err == null ? new FileInfo(target).Length : 0L });
-                    e.Response = environment.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(reply)), 200, "OK", "Content-Type: application/json");
+                    e.Response = env.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(reply)), 200, "OK", "Content-Type: application/json");
                 }
                 catch { }
                 deferral.Complete();
@@ -559,7 +557,7 @@ class MainForm : Form
         List<Process> all;
         lock (media) { all = media.Values.ToList(); media.Clear(); }
         // 끄는 일이 UI 스레드를 멈추지 않게
-        foreach (Process p in all) { var q = p; System.Threading.ThreadPool.QueueUserWorkItem(delegate { try { q.Kill(); } catch { } }); }
+        foreach (var p in all) System.Threading.ThreadPool.QueueUserWorkItem(delegate { try { p.Kill(); } catch { } });
     }
 
     void ImgEncode(string id, string src, string outp, string format, double q)
