@@ -180,7 +180,7 @@ class MainForm : Form
                     try { web.CoreWebView2.Reload(); } catch { }
                 }));
             };
-            // 면 밖으로는 나가지 않는다. <a> 만이 아니라 창이 새로 여는 것(target=_blank)도 제품 창에 얹지 않는다.
+            // 앱 주소 밖으로는 나가지 않는다. <a> 만이 아니라 창이 새로 여는 것(target=_blank)도 제품 창에 얹지 않는다.
             core.NavigationStarting += delegate (object sender, CoreWebView2NavigationStartingEventArgs e)
             {
                 if (e.Uri.StartsWith(Origin)) return;
@@ -452,8 +452,8 @@ class MainForm : Form
                 { "landscape", landscape }
             };
             if (wIn > 0 && hIn > 0) { p["paperWidth"] = wIn; p["paperHeight"] = hIn; }
-            string res2 = await core.CallDevToolsProtocolMethodAsync("Page.printToPDF", json.Serialize(p));
-            var res = json.Deserialize<Dictionary<string, object>>(res2);
+            string printed = await core.CallDevToolsProtocolMethodAsync("Page.printToPDF", json.Serialize(p));
+            var res = json.Deserialize<Dictionary<string, object>>(printed);
             string stream = Str(res, "stream");
             outPath = Path.Combine(tmpDir, "pdf_" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".pdf");
             using (var fs = File.Create(outPath))
@@ -462,14 +462,14 @@ class MainForm : Form
                 {
                     while (true)
                     {
-                        var r2 = await core.CallDevToolsProtocolMethodAsync("IO.read", json.Serialize(new Dictionary<string, object>
+                        var read = await core.CallDevToolsProtocolMethodAsync("IO.read", json.Serialize(new Dictionary<string, object>
                         { { "handle", stream }, { "size", 4 * 1024 * 1024 } }));   // 큰 문서가 천 번씩 돌지 않게 큰 덩이로 읽는다
-                        var d2 = json.Deserialize<Dictionary<string, object>>(r2);
-                        string data = Str(d2, "data") ?? "";
-                        byte[] bytes = Str(d2, "base64Encoded") == "True" ? Convert.FromBase64String(data)
+                        var chunk = json.Deserialize<Dictionary<string, object>>(read);
+                        string data = Str(chunk, "data") ?? "";
+                        byte[] bytes = Str(chunk, "base64Encoded") == "True" ? Convert.FromBase64String(data)
                                      : Encoding.GetEncoding(28591).GetBytes(data);
                         fs.Write(bytes, 0, bytes.Length);
-                        if (Str(d2, "eof") == "True") break;
+                        if (Str(chunk, "eof") == "True") break;
                     }
                     try { await core.CallDevToolsProtocolMethodAsync("IO.close", json.Serialize(new Dictionary<string, object> { { "handle", stream } })); }
                     catch { }
@@ -492,7 +492,7 @@ class MainForm : Form
         string src = Str(m, "src"), outp = Str(m, "out"), path;
         if (!files.TryGetValue(src ?? "", out path)) path = src;
         if (!File.Exists(path)) { Post(new { cmd = "media", id = id, line = "FAIL 원본이 없습니다" }); return; }
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.Append("-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(Program.Home, "media.ps1") + "\"");
         sb.Append(" -In " + Arg(path) + " -Out " + Arg(outp) + " -Kind " + Arg(Str(m, "kind") ?? "mp4"));
         foreach (var nm in new[] { "Width", "Height", "VideoKbps", "AudioKbps", "Start", "Stop", "Fps" })
@@ -740,7 +740,7 @@ class MainForm : Form
             if (Environment.GetEnvironmentVariable("TF_JS") == null) throw new Exception("시험 때만");
             using (var fs = File.Create(path))
                 await web.CoreWebView2.CapturePreviewAsync(
-                    Microsoft.Web.WebView2.Core.CoreWebView2CapturePreviewImageFormat.Png, fs);
+                    CoreWebView2CapturePreviewImageFormat.Png, fs);
         }
         catch (Exception e) { err = e.Message; }
         Post(new { cmd = "reply", id = id, ok = err == null, err = err });
